@@ -37,11 +37,10 @@ public class JobTests {
 
     static void Click(MainForm f, string button) { Get<Button>(f, button).PerformClick(); }
 
-    // Clicks the button and pumps until every scan job has ended.
-    static void ScanWith(MainForm f, string button) {
-        Click(f, button);
-        PumpUntil(() => !Get<Button>(f, "cancelBtn").Enabled);
-    }
+    // Pumps until every scan job has ended.
+    static void WaitIdle(MainForm f) { PumpUntil(() => !Get<Button>(f, "cancelBtn").Enabled); }
+
+    static void ScanWith(MainForm f, string button) { Click(f, button); WaitIdle(f); }
 
     // A temporary folder added as a ticked drive with its root node, as LoadDrives makes them:
     // big (4000 bytes, with sub), small (1000), empty, link (to big) and one 500-byte file.
@@ -147,7 +146,7 @@ public class JobTests {
         WithForm(f => {
             TreeNode big = Scanned(f).Nodes[0];
             big.Expand();
-            PumpUntil(() => !Get<Button>(f, "cancelBtn").Enabled);
+            WaitIdle(f);
             Assert.Equal(new[] { "sub   —   1,000 B", "[Files here: 1]   —   2.9 KB" },
                 new[] { big.Nodes[0].Text, big.Nodes[1].Text });
             big.Collapse(); big.Expand();
@@ -162,7 +161,7 @@ public class JobTests {
             Click(f, "scanBtn");
             Click(f, "cancelBtn");
             Assert.Equal("Stop requested…", Get<ToolStripStatusLabel>(f, "statusLabel").Text);
-            PumpUntil(() => !Get<Button>(f, "cancelBtn").Enabled);
+            WaitIdle(f);
             Assert.Equal("Cancelled.", Get<ToolStripStatusLabel>(f, "statusLabel").Text);
             Assert.True(Get<Button>(f, "scanBtn").Enabled && Get<Button>(f, "adminBtn").Enabled);
         });
