@@ -624,14 +624,18 @@ internal class MainForm : Form {
     }
 
     /// <summary>
-    /// Runs on the UI thread and rebuilds all children of the node from a snapshot on every call.
-    /// Only the final call sets the folder's total and ends the job.
+    /// Runs on the UI thread and rebuilds all children of the node from a snapshot on every call,
+    /// putting back the rows that were expanded already. Only the final call sets the folder's
+    /// total and ends the job.
     /// </summary>
     private void RenderPartial(TreeNode node, ScanJob job, List<Item> snap, int total, bool final, long fileBytes, int fileCount) {
         // The snapshot is sorted largest first, so its first entry is the maximum, and bars are
         // relative to the largest sibling. Example: 8 GB and 2 GB give bar fractions 1.0 and 0.25.
         long max = snap.Count > 0 ? snap[0].Size : 0;
         tree.BeginUpdate();
+        // An expanded row keeps its node, so a scan still running in it fills a row of the tree.
+        Dictionary<string, TreeNode> kept = new Dictionary<string, TreeNode>();
+        foreach (TreeNode k in node.Nodes) { NodeInfo ki = k.Tag as NodeInfo; if (ki != null && ki.Scanned) kept[ki.Path] = k; }
         node.Nodes.Clear();
 
         foreach (Item it in snap) {
@@ -655,6 +659,8 @@ internal class MainForm : Form {
             info.Size = it.Size;
             info.Bar = true;
             info.Frac = max > 0 ? (double)it.Size / (double)max : 0.0;
+            TreeNode old;
+            if (kept.TryGetValue(it.Path, out old)) { ((NodeInfo)old.Tag).Frac = info.Frac; node.Nodes.Add(old); continue; }
             TreeNode child = new TreeNode(name + "   —   " + Formatter.Size(it.Size));
             child.Tag = info;
             node.Nodes.Add(child);

@@ -56,6 +56,10 @@ public class JobTests {
         Process ln = Process.Start("ln", "-s big " + root + "/link");
         ln.WaitForExit();
         Assert.Equal(0, ln.ExitCode);
+        return AddDrive(f, root);
+    }
+
+    static TreeNode AddDrive(MainForm f, string root) {
         ListViewItem item = new ListViewItem(root) { Tag = root };
         Get<ListView>(f, "drives").Items.Add(item);
         TreeNode node = new TreeNode(root) { Tag = new NodeInfo(root) };
@@ -151,6 +155,19 @@ public class JobTests {
                 new[] { big.Nodes[0].Text, big.Nodes[1].Text });
             big.Collapse(); big.Expand();
             Assert.False(Get<Button>(f, "cancelBtn").Enabled);
+
+            // A row expanded while its drive's scan still renders (slow is sized after it) keeps
+            // its own rows.
+            string d = Path.Combine(Path.GetTempPath(), "ls" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(d, "big", "sub"));
+            for (int i = 0; i < 2000; i++) Directory.CreateDirectory(Path.Combine(d, "slow", "s" + i));
+            Get<ListView>(f, "drives").Items[0].Checked = false;
+            TreeNode drive = AddDrive(f, d);
+            Get<TreeView>(f, "tree").Invalidated += (s, e) => {
+                if (drive.Nodes.Count == 2 && drive.Nodes[1].Text == "… still calculating (1/2)") drive.Nodes[0].Expand();
+            };
+            ScanWith(f, "scanBtn");
+            Assert.Equal("sub   —   0 B", Row(drive, "big").Nodes[0].Text);
         });
     }
 
