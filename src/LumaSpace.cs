@@ -26,7 +26,7 @@ static class Localization {
     /// Maps each key to a two-element array where index 0 is German and index 1 is English; it is
     /// filled once in the static constructor and only read afterwards.
     /// </summary>
-    static readonly Dictionary<string, string[]> M = new Dictionary<string, string[]>();
+    static readonly Dictionary<string, string[]> Texts = new Dictionary<string, string[]>();
 
     /// <summary>
     /// The static constructor runs before the first member access, so `Translate` always sees the
@@ -111,14 +111,14 @@ static class Localization {
     /// Uses indexer assignment rather than `Add`, so registering a key twice silently keeps the
     /// later pair instead of throwing.
     /// </summary>
-    static void A(string k, string de, string en) { M[k] = new string[] { de, en }; }
+    static void A(string k, string de, string en) { Texts[k] = new string[] { de, en }; }
 
     // returns single string
     public static string Translate(string k) {
         string[] a;
         // An unknown key returns the key itself, so a missing entry appears on screen as its key
         // rather than raising an exception.
-        if (!M.TryGetValue(k, out a)) return k;
+        if (!Texts.TryGetValue(k, out a)) return k;
         return Lang == "de" ? a[0] : a[1];
     }
 
@@ -140,7 +140,7 @@ static class Formatter {
     /// `GetCultureInfo` hands back a cached read-only culture rather than creating a new one each
     /// time.
     /// </summary>
-    private static System.Globalization.CultureInfo C {
+    private static System.Globalization.CultureInfo Culture {
         get {
             return System.Globalization.CultureInfo.GetCultureInfo(
                 Localization.Lang == "de" ? "de-DE" : "en-US");
@@ -157,13 +157,13 @@ static class Formatter {
         while (v >= 1024 && i < u.Length - 1) { v /= 1024; i++; }
         // Plain bytes are shown as whole numbers; larger units get one decimal. The 1536 example
         // gives "1.5 KB" in English and "1,5 KB" in German.
-        return v.ToString(i == 0 ? "N0" : "N1", C) + " " + u[i];
+        return v.ToString(i == 0 ? "N0" : "N1", Culture) + " " + u[i];
     }
 
     public static string Pct(double f) {
         // Expects a fraction, not a percentage. For example, 0.456 becomes 45.6, which N0 rounds
         // to "46 %" in either culture.
-        return (f * 100).ToString("N0", C) + " %";
+        return (f * 100).ToString("N0", Culture) + " %";
     }
 }
 
