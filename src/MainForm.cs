@@ -317,7 +317,7 @@ internal class MainForm : Form {
             // UAC abgelehnt → weiter ohne Neustart
         } catch (Exception ex) {
             // Failures other than a declined prompt are shown with their message.
-            MessageBox.Show(Localization.TranslateFormat("msgAdminFail", new object[] { ex.Message }), "LumaSpace");
+            MessageBox.Show(Localization.TranslateFormat("msgAdminFail", ex.Message), "LumaSpace");
         }
     }
 
@@ -403,7 +403,7 @@ internal class MainForm : Form {
         // the Load handler may override this from the arguments.
         if (drives.Items.Count > 0) { drives.Items[0].Selected = true; drives.Items[0].Checked = true; }
         FitDriveListHeight();
-        statusLabel.Text = IsAdmin() ? Localization.TranslateFormat("statusAdmin", new object[] { drives.Items.Count }) : Localization.TranslateFormat("statusReady", new object[] { drives.Items.Count });
+        statusLabel.Text = IsAdmin() ? Localization.TranslateFormat("statusAdmin", drives.Items.Count) : Localization.TranslateFormat("statusReady", drives.Items.Count);
     }
 
     // Liste zeigt immer alle Zeilen ungescrollt (WinDirStat-Art)
@@ -445,7 +445,7 @@ internal class MainForm : Form {
         List<string> parts = new List<string>();
         foreach (string d in checkedD) parts.Add(d.TrimEnd('\\'));
         // Lists the ticked drives without backslashes and joined by commas, e.g. "C:, D:".
-        targetLbl.Text = Localization.TranslateFormat("targetN", new object[] { string.Join(", ", parts.ToArray()) });
+        targetLbl.Text = Localization.TranslateFormat("targetN", string.Join(", ", parts.ToArray()));
     }
 
     // --------------------------------------------------------------------
@@ -574,7 +574,7 @@ internal class MainForm : Form {
                         int idx = Interlocked.Increment(ref next) - 1;
                         if (idx >= n) break;
                         string p = subs[idx];
-                        SetStatus(Localization.TranslateFormat("scanning", new object[] { p }));
+                        SetStatus(Localization.TranslateFormat("scanning", p));
                         string note = TopNote(p);
                         // A junction is counted as 0 bytes and never entered. A denied folder
                         // still goes through DirSize, which adds whatever it can read.
@@ -614,11 +614,9 @@ internal class MainForm : Form {
             List<Item> finalSnap;
             lock (rlock) finalSnap = new List<Item>(results);
             finalSnap.Sort(delegate(Item x, Item y) { return y.Size.CompareTo(x.Size); });
-            // The totals are copied into locals for the closure that runs on the UI thread.
-            long fb = fileBytes; int fc = fileCount;
             // If the form can no longer take the final render, the job is removed here instead,
             // because FinishJob will never run for it.
-            try { BeginInvoke((Action)(() => RenderPartial(node, job, finalSnap, n, true, fb, fc))); }
+            try { BeginInvoke((Action)(() => RenderPartial(node, job, finalSnap, n, true, fileBytes, fileCount))); }
             catch { lock (jobs) jobs.Remove(job); }
         });
     }
@@ -658,7 +656,7 @@ internal class MainForm : Form {
             NodeInfo info = new NodeInfo(it.Path);
             info.Size = it.Size;
             info.Bar = true;
-            info.Frac = max > 0 ? (double)it.Size / (double)max : 0.0;
+            info.Frac = max > 0 ? (double)it.Size / max : 0.0;
             TreeNode old;
             if (kept.TryGetValue(it.Path, out old)) { ((NodeInfo)old.Tag).Frac = info.Frac; node.Nodes.Add(old); continue; }
             TreeNode child = new TreeNode(name + "   —   " + Formatter.Size(it.Size));
@@ -669,7 +667,7 @@ internal class MainForm : Form {
             if (it.Sub) child.Nodes.Add(new TreeNode(string.Empty) { Tag = new NodeInfo(string.Empty) });
         }
         // While not final, a grey row reports how many subfolders are done out of the total.
-        if (!final) node.Nodes.Add(new TreeNode(Localization.TranslateFormat("calcMore", new object[] { snap.Count, total })) { ForeColor = Color.Gray, Tag = new NodeInfo(string.Empty) });
+        if (!final) node.Nodes.Add(new TreeNode(Localization.TranslateFormat("calcMore", snap.Count, total)) { ForeColor = Color.Gray, Tag = new NodeInfo(string.Empty) });
         else {
             // Gesamtgröße = Dateien dieses Ordners + alle Unterordner (WinDirStat-Art)
             long sum = fileBytes;
@@ -681,7 +679,7 @@ internal class MainForm : Form {
             if (fileCount > 0) {
                 NodeInfo fi = new NodeInfo(string.Empty);
                 fi.Size = fileBytes; fi.InfoColor = Color.SteelBlue;
-                node.Nodes.Add(new TreeNode(Localization.TranslateFormat("filesHere", new object[] { fileCount, Formatter.Size(fileBytes) })) { Tag = fi });
+                node.Nodes.Add(new TreeNode(Localization.TranslateFormat("filesHere", fileCount, Formatter.Size(fileBytes))) { Tag = fi });
             }
             // A folder that produced no rows at all says either cancelled or empty, depending on
             // the job's flag.
@@ -705,7 +703,7 @@ internal class MainForm : Form {
         lock (jobs) { jobs.Remove(job); alldone = jobs.Count == 0; }
         NodeInfo info = job.Node.Tag as NodeInfo;
         // Reports the path of the job's node, or an empty string when its tag holds no NodeInfo.
-        statusLabel.Text = job.Cancel ? Localization.Translate("cancelledStatus") : Localization.TranslateFormat("done", new object[] { info == null ? string.Empty : info.Path });
+        statusLabel.Text = job.Cancel ? Localization.Translate("cancelledStatus") : Localization.TranslateFormat("done", info == null ? string.Empty : info.Path);
         UpdateButtons();
         // When the last job is done, the bar is hidden and both counters return to zero, so the
         // next scan starts fresh.
@@ -718,7 +716,7 @@ internal class MainForm : Form {
     // --------------------------------------------------------------------
     private static bool HasSubDirs(string path) {
         // Any() stops after the first subfolder; an unreadable folder counts as having none.
-        try { return System.Linq.Enumerable.Any(Directory.EnumerateDirectories(path)); } catch { return false; }
+        try { return Directory.EnumerateDirectories(path).Any(); } catch { return false; }
     }
 
     /// <summary>
@@ -826,7 +824,7 @@ internal class MainForm : Form {
         // The path is quoted and its trailing backslash removed, for the same quoting reason as in
         // RelaunchAsAdmin.
         try { Process.Start("explorer.exe", "\"" + p.TrimEnd('\\') + "\""); }
-        catch (Exception ex) { MessageBox.Show(Localization.TranslateFormat("msgOpenFail", new object[] { ex.Message }), "LumaSpace"); }
+        catch (Exception ex) { MessageBox.Show(Localization.TranslateFormat("msgOpenFail", ex.Message), "LumaSpace"); }
     }
 
     private void CopyPath() {
@@ -929,8 +927,8 @@ internal class MainForm : Form {
             try {
                 // Write errors are shown with their message, and the status line stays unchanged.
                 File.WriteAllText(sfd.FileName, sb.ToString(), Encoding.UTF8);
-                statusLabel.Text = Localization.TranslateFormat("statusExported", new object[] { sfd.FileName });
-            } catch (Exception ex) { MessageBox.Show(Localization.TranslateFormat("msgExportFail", new object[] { ex.Message }), "LumaSpace"); }
+                statusLabel.Text = Localization.TranslateFormat("statusExported", sfd.FileName);
+            } catch (Exception ex) { MessageBox.Show(Localization.TranslateFormat("msgExportFail", ex.Message), "LumaSpace"); }
         }
     }
 
@@ -958,7 +956,7 @@ internal class MainForm : Form {
     private void WriteHtmlNode(StringBuilder sb, TreeNode node, int level, long driveTot) {
         foreach (TreeNode n in node.Nodes) {
             NodeInfo info = n.Tag as NodeInfo;
-            double f = (driveTot > 0 && info != null && info.Size > 0) ? (double)info.Size / (double)driveTot : 0.0;
+            double f = (driveTot > 0 && info != null && info.Size > 0) ? (double)info.Size / driveTot : 0.0;
             int indent = 8 + level * 20;
             sb.Append("<tr><td style=\"padding-left:").Append(indent).Append("px\">").Append(Esc(n.Text)).Append("</td>");
             sb.Append("<td class=\"bar\">");
