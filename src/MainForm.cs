@@ -304,7 +304,7 @@ internal class MainForm : Form {
             // A backslash right before the closing quote would be read as escaping that quote when
             // the new process parses its arguments. The Load handler of the new process ticks
             // these drives and scans them.
-            foreach (string kp in CheckedDrives()) args.Add("\"" + kp.TrimEnd('\\') + "\"");
+            foreach (string drive in CheckedDrives()) args.Add("\"" + drive.TrimEnd('\\') + "\"");
             ProcessStartInfo psi = new ProcessStartInfo(Application.ExecutablePath);
             // With shell execute, the "runas" verb makes Windows show the elevation prompt.
             psi.UseShellExecute = true; psi.Verb = "runas";
@@ -789,9 +789,9 @@ internal class MainForm : Form {
         // The background and the bar run to the tree's client width, not just to the end of the
         // text.
         int right = Math.Max(rect.Right, tree.ClientSize.Width - 4);
-        Rectangle full_ = new Rectangle(rect.X, rect.Y, right - rect.X, rect.Height);
+        Rectangle rowRect = new Rectangle(rect.X, rect.Y, right - rect.X, rect.Height);
         using (SolidBrush bg = new SolidBrush(full ? Color.FromArgb(205, 225, 255) : tree.BackColor)) {
-            e.Graphics.FillRectangle(bg, full_);
+            e.Graphics.FillRectangle(bg, rowRect);
         }
         if (info != null && info.Bar && info.Frac > 0) {
             // The bar width is the fraction of the row width, at least 2 px. Example: Frac 0.25 on
@@ -853,14 +853,13 @@ internal class MainForm : Form {
     }
 
     private void ExportHtml() {
-        // This local list holds tree roots and hides the drives field inside this method.
-        List<TreeNode> drives = new List<TreeNode>();
+        List<TreeNode> roots = new List<TreeNode>();
         foreach (TreeNode n in tree.Nodes) {
             NodeInfo ni = n.Tag as NodeInfo;
             // Only roots that were scanned and have child rows are exported.
-            if (ni != null && ni.Scanned && n.Nodes.Count > 0) drives.Add(n);
+            if (ni != null && ni.Scanned && n.Nodes.Count > 0) roots.Add(n);
         }
-        if (drives.Count == 0) { MessageBox.Show(Localization.Translate("msgExportNothing"), "LumaSpace"); return; }
+        if (roots.Count == 0) { MessageBox.Show(Localization.Translate("msgExportNothing"), "LumaSpace"); return; }
 
         using (SaveFileDialog sfd = new SaveFileDialog()) {
             sfd.Filter = Localization.Translate("htmlFilter");
@@ -873,16 +872,16 @@ internal class MainForm : Form {
             StringBuilder csv = new StringBuilder();
             csv.Append(Localization.Translate("csvHeader")).Append("\r\n");
             // Roots start at depth 0 and each tree level adds 1.
-            foreach (TreeNode n in drives) WriteCsvNode(csv, n, 0);
+            foreach (TreeNode n in roots) WriteCsvNode(csv, n, 0);
             // kodiert wie Excel es erwartet: BOM + UTF-8, base64 für die Data-URI
             byte[] body = Encoding.UTF8.GetBytes(csv.ToString());
             // The array is three bytes longer; the three prefix bytes are set first and the body
             // is copied in after them at offset 3.
-            byte[] bom = new byte[body.Length + 3];
-            bom[0] = 0xEF; bom[1] = 0xBB; bom[2] = 0xBF;
-            Array.Copy(body, 0, bom, 3, body.Length);
+            byte[] csvBytes = new byte[body.Length + 3];
+            csvBytes[0] = 0xEF; csvBytes[1] = 0xBB; csvBytes[2] = 0xBF;
+            Array.Copy(body, 0, csvBytes, 3, body.Length);
             // Base64 lets the CSV bytes sit inside the data URI of the link.
-            string b64 = Convert.ToBase64String(bom);
+            string b64 = Convert.ToBase64String(csvBytes);
 
             StringBuilder sb = new StringBuilder();
             sb.Append("<!DOCTYPE html><html lang=\"").Append(Localization.Lang).Append("\"><head><meta charset=\"utf-8\">");
@@ -912,7 +911,7 @@ internal class MainForm : Form {
             sb.Append("<a class=\"ebtn\" download=\"").Append(Esc(csvPath)).Append("\" href=\"data:text/csv;charset=utf-8;base64,").Append(b64).Append("\">");
             sb.Append(Esc(Localization.Translate("btnExcel"))).Append("</a></div></div>");
             sb.Append("<div class=\"wrap\">");
-            foreach (TreeNode d in drives) {
+            foreach (TreeNode d in roots) {
                 // The drive total is the Size that RenderPartial's final call stored on the root
                 // NodeInfo.
                 long driveTot = ((NodeInfo)d.Tag).Size;
